@@ -154,7 +154,7 @@ namespace CapNhatBC2
                 TabStop = true;
                 // Routes Enter and Space through OnClick, so keyboard users raise the same Click
                 // that HomeView listens to.
-                KeyDown += (s, e) => { if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Space) OnClick(EventArgs.Empty); };
+                KeyDown += (s, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Return || e.KeyCode == System.Windows.Forms.Keys.Space) OnClick(EventArgs.Empty); };
             }
             protected override void OnPaint(PaintEventArgs e)
             {
