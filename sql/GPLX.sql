@@ -1,0 +1,18 @@
+-- CSDL GPLX: only the tables and columns that the program reads and writes.
+CREATE TABLE KhoaHoc (
+    MaKH NVARCHAR(50) NOT NULL PRIMARY KEY,
+    TenKH NVARCHAR(255) NULL
+);
+GO
+CREATE TABLE NguoiLX_HoSo (
+    MaDK NVARCHAR(50) NOT NULL PRIMARY KEY,
+    HoVaTen NVARCHAR(255) NULL,
+    NgaySinh NVARCHAR(20) NULL,
+    CCCD NVARCHAR(20) NULL,
+    HangGPLX NVARCHAR(10) NULL,
+    MaKhoaHoc NVARCHAR(50) NULL,
+    MaBC2 NVARCHAR(50) NULL,
+    TT_XuLy INT NULL,
+    TT_XuLy_Old INT NULL
+);
+GO
