@@ -92,6 +92,10 @@ namespace CapNhatBC2.Tests
             if (!cond()) throw new TimeoutException("condition not met");
         }
 
+        /// <summary>Calls a private async method of the program and returns its task.</summary>
+        public static Task Call(object o, string name, params object[] args) =>
+            (Task)o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+
         public static void Click(Control c) =>
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
     }

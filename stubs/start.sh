@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Starts the stand-ins of stubs/ on this machine, then the program (under Xvfb when there is no
+# display). The stand-ins stop when the program ends.
+#   SQL Server stand-in: 127.0.0.1,1433, database GPLX_MOINHAT, login appuser / $GPLX_SQL_PASSWORD
+set -u
+cd "$(dirname "$0")/.."
+: "${GPLX_SQL_PASSWORD:=appuser}"
+dotnet build CapNhatBC2.csproj -nologo -v q || exit 1
+python3 stubs/sqlserver/tds_server.py --port 1433 --data stubs/sqlserver/gplx.sqlite --login "appuser:$GPLX_SQL_PASSWORD" &
+pids=$!
+trap 'kill $pids 2>/dev/null' EXIT
+export MONO_IOMAP=all
+if [ -n "${DISPLAY:-}" ]; then mono bin/Debug/net48/CapNhatBC2.exe; else xvfb-run -a mono bin/Debug/net48/CapNhatBC2.exe; fi
