@@ -17,7 +17,7 @@ namespace CapNhatBC2
 
         readonly Panel body;
         readonly ToolStripStatusLabel lblStatus, lblConn, lblUser, lblLicense;
-        Control header;
+        Control header, view;
         ToolView current;
 
         public MainForm()
@@ -89,13 +89,12 @@ namespace CapNhatBC2
             Controls.Add(header);
         }
 
-        void Show(Control view, string title, string subtitle)
+        void ShowView(Control v, string title, string subtitle)
         {
-            body.SuspendLayout();
-            foreach (Control c in body.Controls) c.Dispose();
             body.Controls.Clear();
-            body.Controls.Add(view);
-            body.ResumeLayout();
+            view?.Dispose();
+            view = v;
+            body.Controls.Add(v);
             SetHeader(title, subtitle);
         }
 
@@ -105,7 +104,7 @@ namespace CapNhatBC2
             current = null;
             var home = new HomeView();
             home.Open += OpenTool;
-            Show(home, AppTitle, HomeSubtitle);
+            ShowView(home, AppTitle, HomeSubtitle);
             lblStatus.Text = "";
         }
 
@@ -115,7 +114,7 @@ namespace CapNhatBC2
             var v = t.Create();
             v.Status = msg => lblStatus.Text = msg;
             current = v;
-            Show(v, v.Title, v.Subtitle);
+            ShowView(v, v.Title, v.Subtitle);
             lblStatus.Text = "";
         }
     }

@@ -11,14 +11,7 @@ namespace CapNhatBC2.Tests
 
         public static AppSettings Settings(string password = Password) => new AppSettings { Password = password };
 
-        public static void Exec(string sql)
-        {
-            using (var c = new SqlConnection("Data Source=127.0.0.1,1433;Initial Catalog=GPLX_MOINHAT;User ID=appuser;Password=" + Password))
-            {
-                c.Open();
-                using (var cmd = new SqlCommand(sql, c)) cmd.ExecuteNonQuery();
-            }
-        }
+        public static void Exec(string sql) => Scalar(sql);
 
         public static object Scalar(string sql)
         {
