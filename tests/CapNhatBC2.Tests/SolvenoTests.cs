@@ -114,7 +114,7 @@ namespace CapNhatBC2.Tests
         [Fact]
         public void The_connection_report_reaches_the_API_step_with_the_servers_version()
         {
-            string report = null;
+            string report = null, copied = null;
             UiTest.Run(async () =>
             {
                 Solveno.Start("1.0.1");
@@ -122,7 +122,10 @@ namespace CapNhatBC2.Tests
                 var txt = UiTest.All<TextBox>(f).Single();
                 await UiTest.Until(() => txt.Text.Contains("5. API"));
                 report = txt.Text;
+                UiTest.Button(f, "Sao chép kết quả").PerformClick();
+                copied = Clipboard.GetText();
             });
+            Assert.Equal(report + Environment.NewLine + HelpForm.Diagnostics(), copied);
             Assert.Contains("Phần mềm đánh giá (kèm 4 chứng chỉ gốc nhúng sẵn): HỢP LỆ", report);
             Assert.Contains("4. HTTPS /healthz: 200", report);
             Assert.Contains("5. API phần mềm: OK (phiên bản mới nhất 1.0.1)", report);
