@@ -7,7 +7,7 @@ set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 certs=${SOLVENO_CERTS:-/tmp/solveno-stand-in}
 mkdir -p "$certs"
-if [ ! -f "$certs/server.crt" ]; then
+if ! openssl x509 -checkend 86400 -noout -in "$certs/server.crt" >/dev/null 2>&1; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Stand-in CA for solveno.vn" \
         -keyout "$certs/ca.key" -out "$certs/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=solveno.vn" -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
