@@ -22,6 +22,10 @@ namespace CapNhatBC2
 
         const string OfflineName = "offline";
 
+        /// <summary>" (offline đến …)" after the user's name while signed in offline, else "".</summary>
+        public static string OfflineNote =>
+            Session.Offline ? " (offline đến " + Session.OfflineUntilUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm") + ")" : "";
+
         /// <summary>Tên đăng nhập lần trước; "" khi chưa có.</summary>
         public static string LastLogin
         {

@@ -70,7 +70,7 @@ namespace CapNhatBC2
             sb.Append("Mã máy: ").Append(License.MachineCode).Append('\n');
             sb.Append("Bản quyền đến: ").Append(License.ValidUntilText).Append('\n');
             sb.Append("Người dùng: ").Append(Session.User ?? "(chưa đăng nhập)")
-              .Append(Session.Offline ? " (offline đến " + Session.OfflineUntilUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm") + ")" : "").Append('\n');
+              .Append(Auth.OfflineNote).Append('\n');
             sb.Append("Máy tính: ").Append(Environment.MachineName).Append('\n');
             sb.Append("Hệ điều hành: ").Append(Environment.OSVersion.VersionString).Append('\n');
             sb.Append(".NET: ").Append(Environment.Version).Append('\n');

@@ -50,7 +50,7 @@ namespace CapNhatBC2
             lblLicense = new ToolStripStatusLabel { BorderSides = ToolStripStatusLabelBorderSides.Left,
                 Text = "Bản quyền đến " + License.ValidUntilText + " (còn " + License.DaysLeft + " ngày)" };
             lblUser.Text = "Người dùng: " + (Session.FullName ?? Session.User ?? "")
-                + (Session.Offline ? " (offline đến " + Session.OfflineUntilUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm") + ")" : "");
+                + Auth.OfflineNote;
             strip.Items.AddRange(new ToolStripItem[] { lblStatus, lblConn, lblUser, lblLicense });
 
             // The Fill body is added first, so it is docked last and takes what the bars leave.
