@@ -131,8 +131,8 @@ namespace CapNhatBC2
             });
 
         /// <summary>
-        /// Any non-2xx status becomes OfflineException. The result is null when the parsed body or
-        /// its capNhat is null.
+        /// Any non-2xx status, or a body that is not valid JSON, becomes OfflineException. The
+        /// result is null when the parsed body or its capNhat is null.
         /// </summary>
         public async static Task<UpdateDto> CheckVersionAsync()
         {
@@ -146,6 +146,7 @@ namespace CapNhatBC2
             }
             catch (HttpRequestException ex) { throw new OfflineException("Không kết nối được máy chủ " + "solveno.vn" + ".", ex); }
             catch (TaskCanceledException ex) { throw new OfflineException("Máy chủ " + "solveno.vn" + " phản hồi quá chậm.", ex); }
+            catch (SerializationException ex) { throw new OfflineException("Phản hồi từ máy chủ không hợp lệ.", ex); }
         }
 
         /// <summary>Tải gói cập nhật về thư mục tạm (riêng user).</summary>
@@ -227,7 +228,7 @@ namespace CapNhatBC2
                 var parts = new List<string>();
                 while (e != null && parts.Count < 4)
                 {
-                    if (!string.IsNullOrWhiteSpace(e.Message) && !parts.Contains(e.Message)) parts.Add(e.Message.Trim());
+                    if (!string.IsNullOrWhiteSpace(e.Message) && !parts.Contains(e.Message.Trim())) parts.Add(e.Message.Trim());
                     e = e.InnerException;
                 }
                 return parts.Count == 0 ? "" : "\n(Chi tiết: " + string.Join(" → ", parts) + ")";
