@@ -167,7 +167,7 @@ namespace CapNhatBC2
             // is the number of repeats. With the example above, raw is 3 and unique is 2, which
             // gives "2 mã (đã bỏ 1 mã trùng)".
             int raw = txtMaDK.Text.Split(new[] { '\r', '\n', '\t', ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Count(x => x.Trim().Trim('\'', '"').Length > 0 && !x.Trim().Equals("MaDK", StringComparison.OrdinalIgnoreCase));
+                .Select(x => x.Trim().Trim('\'', '"')).Count(x => x.Length > 0 && !x.Equals("MaDK", StringComparison.OrdinalIgnoreCase));
             int unique = ParseMaDK().Count;
             lblCount.Text = unique == raw ? $"{unique} mã" : $"{unique} mã (đã bỏ {raw - unique} mã trùng)";
         }
@@ -189,6 +189,7 @@ namespace CapNhatBC2
                     if (ext == ".txt" || ext == ".csv")
                     {
                         txtMaDK.Text = File.ReadAllText(dlg.FileName, Encoding.UTF8);
+                        grid.Rows.Clear();
                         Status.Invoke("Đã nạp " + ParseMaDK().Count + " mã từ " + Path.GetFileName(dlg.FileName));
                         return;
                     }
