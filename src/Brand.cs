@@ -52,7 +52,8 @@ namespace CapNhatBC2
                 // never throws but draws nothing visible. Otherwise the decoded image is copied
                 // into a new Bitmap before the using block closes the stream.
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("CapNhatBC2.Assets." + name + ".png"))
-                    im = s == null ? new Bitmap(1, 1) : new Bitmap(Image.FromStream(s));
+                    if (s == null) im = new Bitmap(1, 1);
+                    else using (Image decoded = Image.FromStream(s)) im = new Bitmap(decoded);
                 cache[name] = im;
                 return im;
             }
