@@ -149,6 +149,9 @@ namespace CapNhatBC2
                 Font = new Font("Segoe UI", 9.5f);
                 MouseEnter += (s, e) => { hover = true; Invalidate(); };
                 MouseLeave += (s, e) => { hover = false; Invalidate(); };
+                // The focus rectangle is drawn in OnPaint, so gaining or losing focus repaints.
+                GotFocus += (s, e) => Invalidate();
+                LostFocus += (s, e) => Invalidate();
                 // bàn phím: tới bằng Tab, mở bằng Enter — để dùng được không cần chuột
                 SetStyle(ControlStyles.Selectable, true);
                 TabStop = true;
@@ -167,7 +170,8 @@ namespace CapNhatBC2
                     // When hovered, a faint blue copy of the shape is filled 2–4 px lower first,
                     // so it shows as a shadow under the white card.
                     if (hover) using (var sh = new SolidBrush(Color.FromArgb(28, Brand.Blue)))
-                            g.FillPath(sh, Round(new Rectangle(4, 6, Width - 6, Height - 7), 14));
+                        using (var shadow = Round(new Rectangle(4, 6, Width - 6, Height - 7), 14))
+                            g.FillPath(sh, shadow);
                     using (var b = new SolidBrush(Color.White)) g.FillPath(b, path);
                     using (var p = new Pen(hover ? Brand.Blue : Color.FromArgb(214, 226, 238), hover ? 2f : 1f))
                         g.DrawPath(p, path);
