@@ -47,7 +47,8 @@ namespace CapNhatBC2
         List<HocVienRow> rows;
         /// <summary>
         /// The BC2 and course code that the current rows were loaded with; UpdateAsync compares
-        /// them with the text boxes to decide whether the preview must be reloaded first.
+        /// them with the text boxes to decide whether the preview must be reloaded first. ChonKhoa
+        /// and the txtKH typing handler clear rowsKH, since they overwrite the checked course name.
         /// </summary>
         string rowsBC2, rowsKH;
         /// <summary>
@@ -135,13 +136,13 @@ namespace CapNhatBC2
                 // course name.
                 if (fillingRadio) return;
                 lblTenKH.Text = ""; lblTenKH.ForeColor = Brand.Muted;
-                selected = -1;
+                selected = -1; rowsKH = null;
                 // A typed code that matches a listed row checks that row and shows its name; with
                 // no match no radio is checked and the name stays blank until CheckAsync looks it
                 // up.
                 if (khoaList != null)
                     for (int i = 0; i < khoaList.Count; i++)
-                        if (string.Equals(khoaList[i].MaKH, KH, StringComparison.OrdinalIgnoreCase)) { selected = i; lblTenKH.Text = khoaList[i].TenKH; }
+                        if (khoaList[i].MaKH != "" && string.Equals(khoaList[i].MaKH, KH, StringComparison.OrdinalIgnoreCase)) { selected = i; lblTenKH.Text = khoaList[i].TenKH; }
                 // Repaint so every radio is redrawn against the new value of selected.
                 gridKhoa.Invalidate();
             };
@@ -199,6 +200,7 @@ namespace CapNhatBC2
             // clearing the name and recomputing selected.
             fillingRadio = true; txtKH.Text = k.MaKH; fillingRadio = false;   // bỏ qua xử lý gõ tay của txtKH
             lblTenKH.Text = k.TenKH; lblTenKH.ForeColor = Brand.Muted;
+            rowsKH = null;
             gridKhoa.Invalidate();
         }
 
@@ -380,7 +382,9 @@ namespace CapNhatBC2
             if (rows == null || rowsBC2 != BC2 || rowsKH != KH || oldMap != null)
                 if (!await CheckAsync(true)) return;
 
-            string bc2 = BC2, kh = KH;
+            // The BC2 and code the rows were loaded for, which may differ from the boxes when they
+            // were edited during the re-check.
+            string bc2 = rowsBC2, kh = rowsKH;
             // can counts trainees whose code differs from the target, ignoring case; an empty code
             // counts as different.
             int can = rows.Count(r => !string.Equals(r.MaKhoaHoc, kh, StringComparison.OrdinalIgnoreCase));
