@@ -341,7 +341,7 @@ namespace CapNhatBC2
             }
 
             int tt = (int)numTT.Value, ttOld = (int)numTTOld.Value;
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine($"Cập nhật {found} hồ sơ trong {S.Database} ({S.Server}):");
             sb.AppendLine();
             sb.AppendLine("   MaBC2        = " + bc2);

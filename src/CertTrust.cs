@@ -12,7 +12,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Security;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -139,7 +138,7 @@ namespace CapNhatBC2
                     if (ch != null && ch.ChainElements.Count > 0) sb.AppendLine("   Gốc theo Windows: " + ch.ChainElements[ch.ChainElements.Count - 1].Certificate.Subject);
                     // Repeats the program's own decision: the certificate is OK only if there is
                     // no error, or only chain errors that the bundled roots resolve.
-                    bool ok = e == System.Net.Security.SslPolicyErrors.None || ((e & ~System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) == 0 && ValidateWithBundledRoots(c2, ch));
+                    bool ok = e == SslPolicyErrors.None || ((e & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && ValidateWithBundledRoots(c2, ch));
                     sb.AppendLine("   Phần mềm đánh giá (kèm " + RootCount + " chứng chỉ gốc nhúng sẵn): " + (ok ? "HỢP LỆ" : "KHÔNG HỢP LỆ – " + LastError));
                     // Always returns true, so the handshake finishes and the report is complete.
                     return true;

@@ -6,7 +6,6 @@
  * retries the saved settings, and Ensure opens the dialog when nothing is connected.
  */
 using System;
-using System.Data.SqlClient;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -89,7 +88,7 @@ namespace CapNhatBC2
         public ConnectionForm(ExcelData fromFile)
         {
             Text = "Kết nối SQL Server – CSDL GPLX";
-            Font = new System.Drawing.Font("Segoe UI", 9.75f);
+            Font = new Font("Segoe UI", 9.75f);
             Icon = Brand.AppIcon; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent; ClientSize = new Size(520, 400); BackColor = Color.White;
             Controls.Add(Brand.CreateHeader("Kết nối SQL Server", "CSDL GPLX dùng cho các tiện ích"));

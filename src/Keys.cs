@@ -3,12 +3,8 @@
  * them using SHA-256. Verify returns false for any malformed input instead of throwing.
  */
 using System;
-using System.IO;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Net.Http.Headers;
 
 namespace CapNhatBC2
 {

@@ -5,7 +5,6 @@
  * the current month is licensed; otherwise it stays open and says so. The last user name is
  * prefilled, and focus then goes to the password.
  */
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 

@@ -60,7 +60,7 @@ namespace CapNhatBC2
             Action connChanged = () =>
             {
                 if (IsDisposed) return;
-                if (InvokeRequired) { BeginInvoke((Action)ShowConn); return; }
+                if (InvokeRequired) { BeginInvoke(ShowConn); return; }
                 ShowConn();
             };
             Conn.Changed += connChanged;
