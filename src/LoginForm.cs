@@ -95,10 +95,8 @@ namespace CapNhatBC2
         private async System.Threading.Tasks.Task DoLogin()
         {
             lblErr.ForeColor = Color.Firebrick; lblErr.Text = "";
-            bool busy = false;
-            // busy is false here, so all three inputs are disabled while the request runs, which
-            // blocks a second submit.
-            txtUser.Enabled = txtPass.Enabled = btnLogin.Enabled = busy;
+            // All three inputs are disabled while the request runs, which blocks a second submit.
+            txtUser.Enabled = txtPass.Enabled = btnLogin.Enabled = false;
             btnLogin.Text = "Đang đăng nhập...";
             UseWaitCursor = true;
             try
@@ -127,7 +125,7 @@ namespace CapNhatBC2
                 UseWaitCursor = false;
                 // Runs on every exit path, including both early returns, so the inputs are always
                 // re-enabled.
-                txtUser.Enabled = txtPass.Enabled = btnLogin.Enabled = busy = true;
+                txtUser.Enabled = txtPass.Enabled = btnLogin.Enabled = true;
                 btnLogin.Text = "Đăng nhập";
             }
         }
