@@ -58,12 +58,13 @@ namespace CapNhatBC2
                 Text = "Phần mềm chưa được kích hoạt cho tháng " + License.MonthText(License.CurrentMonth) + " trên máy tính này."
             };
             root.Controls.Add(lbl, 0, 0); root.SetColumnSpan(lbl, 2);
-            const string Phan = "Vui lòng liên hệ solveno.vn để được hỗ trợ: 0123 45 6789 – Minh (gọi / Zalo).";
-            var lnk = new LinkLabel { AutoSize = true, MaximumSize = new Size(710, 0), Margin = new Padding(3, 6, 3, 8), LinkColor = Brand.Blue, Text = Phan };
+            const string SupportLine = "Vui lòng liên hệ solveno.vn để được hỗ trợ: 0123 45 6789 – Minh (gọi / Zalo).";
+            var lnk = new LinkLabel { AutoSize = true, MaximumSize = new Size(710, 0), Margin = new Padding(3, 6, 3, 8), LinkColor = Brand.Blue, Text = SupportLine };
             // IndexOf finds the site name inside the contact sentence, so only that span becomes
-            // clickable. The name must stay in Phan, or the LinkArea start no longer points at it.
-            int spot = Phan.IndexOf("solveno.vn", StringComparison.Ordinal);
-            lnk.LinkArea = new LinkArea(spot, "solveno.vn".Length);
+            // clickable. The name must stay in SupportLine, or the LinkArea start no longer points
+            // at it.
+            int spot = SupportLine.IndexOf(Brand.Domain, StringComparison.Ordinal);
+            lnk.LinkArea = new LinkArea(spot, Brand.Domain.Length);
             lnk.LinkClicked += (s, e) => Brand.OpenWebsite();
             root.Controls.Add(lnk, 0, 1); root.SetColumnSpan(lnk, 2);
 
@@ -109,11 +110,11 @@ namespace CapNhatBC2
             // AutoAsync catches every exception itself, so nothing escapes this async void handler
             // onto the UI thread.
             btnAuto.Click += async (s, e) => await AutoAsync();
-            var btnHel = Brand.SecondaryButton("Liên hệ hỗ trợ", 130);
-            btnHel.Click += (s, e) => { using (var f = new HelpForm()) { f.ShowDialog(this); } };
-            var btnDia = Brand.SecondaryButton("Kiểm tra kết nối", 130);
-            btnDia.Click += (s, e) => { using (var d = new DiagForm()) { d.ShowDialog(this); } };
-            btns.Controls.Add(btnExit); btns.Controls.Add(btnOk); btns.Controls.Add(btnAuto); btns.Controls.Add(btnDia); btns.Controls.Add(btnHel);
+            var btnHelp = Brand.SecondaryButton("Liên hệ hỗ trợ", 130);
+            btnHelp.Click += (s, e) => { using (var f = new HelpForm()) { f.ShowDialog(this); } };
+            var btnDiag = Brand.SecondaryButton("Kiểm tra kết nối", 130);
+            btnDiag.Click += (s, e) => { using (var d = new DiagForm()) { d.ShowDialog(this); } };
+            btns.Controls.Add(btnExit); btns.Controls.Add(btnOk); btns.Controls.Add(btnAuto); btns.Controls.Add(btnDiag); btns.Controls.Add(btnHelp);
             root.Controls.Add(btns, 0, 8); root.SetColumnSpan(btns, 2);
             // Enter runs the manual activation and Esc runs Exit.
             AcceptButton = btnOk; CancelButton = btnExit;

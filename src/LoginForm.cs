@@ -73,9 +73,9 @@ namespace CapNhatBC2
 
             lblErr = new Label { Location = new Point(x, y), Size = new Size(W, 92), ForeColor = Color.Firebrick, Font = new Font("Segoe UI", 9f) };
             right.Controls.Add(lblErr);
-            var dl = new LinkLabel { Text = "Kiểm tra kết nối", AutoSize = true, Location = new Point(x, y + 96), LinkColor = Brand.Blue };
-            dl.Click += (s, e) => { using (var d = new DiagForm()) d.ShowDialog(this); };
-            right.Controls.Add(dl);
+            var lnkDiag = new LinkLabel { Text = "Kiểm tra kết nối", AutoSize = true, Location = new Point(x, y + 96), LinkColor = Brand.Blue };
+            lnkDiag.Click += (s, e) => { using (var d = new DiagForm()) d.ShowDialog(this); };
+            right.Controls.Add(lnkDiag);
 
             // The licence text is read once, when the form is built, and is not refreshed after a
             // login attempt.

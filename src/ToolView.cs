@@ -21,7 +21,7 @@ namespace CapNhatBC2
         public string Id;                 // duy nhất, không dấu: "bc2", "khoahoc"
         public string Title;              // tên hiển thị
         public string Description;        // mô tả ngắn trên cổng chọn tiện ích
-        public string Icon;               // tên key trong Brand.IconImages
+        public string Icon;               // tên ảnh nhúng, nạp bằng Brand.Img
         /// <summary>
         /// Factory called each time the tool is opened, so every opening gets a new ToolView
         /// instance.
