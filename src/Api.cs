@@ -92,18 +92,18 @@ namespace CapNhatBC2
                 using (var res = await http.PostAsync(path, content).ConfigureAwait(false))
                 {
                     if (res.StatusCode == HttpStatusCode.Forbidden)
-                        throw new OfflineException("Máy chủ " + "solveno.vn" + " từ chối kết nối (403 – có thể do tường lửa Cloudflare).", null);
+                        throw new OfflineException("Máy chủ solveno.vn từ chối kết nối (403 – có thể do tường lửa Cloudflare).", null);
                     if (res.StatusCode == (HttpStatusCode)429)
                         throw new InvalidOperationException("Thao tác quá nhanh, vui lòng thử lại sau ít phút.");
                     // AllowAutoRedirect is false, so a redirect comes back as a 3xx response here
                     // instead of being followed.
                     if ((int)res.StatusCode >= 500 || ((int)res.StatusCode >= 300 && (int)res.StatusCode < 400))
-                        throw new OfflineException("Máy chủ " + "solveno.vn" + " tạm thời không phản hồi.", null);
+                        throw new OfflineException("Máy chủ solveno.vn tạm thời không phản hồi.", null);
                     return FromJson<TRes>(await res.Content.ReadAsStringAsync().ConfigureAwait(false));
                 }
             }
-            catch (HttpRequestException ex) { throw new OfflineException("Không kết nối được máy chủ " + "solveno.vn" + ".", ex); }
-            catch (TaskCanceledException ex) { throw new OfflineException("Máy chủ " + "solveno.vn" + " phản hồi quá chậm.", ex); }
+            catch (HttpRequestException ex) { throw new OfflineException("Không kết nối được máy chủ solveno.vn.", ex); }
+            catch (TaskCanceledException ex) { throw new OfflineException("Máy chủ solveno.vn phản hồi quá chậm.", ex); }
             catch (SerializationException ex) { throw new OfflineException("Phản hồi từ máy chủ không hợp lệ.", ex); }
         }
 
@@ -142,8 +142,8 @@ namespace CapNhatBC2
                     return FromJson<VersionRes>(await res.Content.ReadAsStringAsync().ConfigureAwait(false))?.capNhat;
                 }
             }
-            catch (HttpRequestException ex) { throw new OfflineException("Không kết nối được máy chủ " + "solveno.vn" + ".", ex); }
-            catch (TaskCanceledException ex) { throw new OfflineException("Máy chủ " + "solveno.vn" + " phản hồi quá chậm.", ex); }
+            catch (HttpRequestException ex) { throw new OfflineException("Không kết nối được máy chủ solveno.vn.", ex); }
+            catch (TaskCanceledException ex) { throw new OfflineException("Máy chủ solveno.vn phản hồi quá chậm.", ex); }
             catch (SerializationException ex) { throw new OfflineException("Phản hồi từ máy chủ không hợp lệ.", ex); }
         }
 

@@ -56,7 +56,7 @@ namespace CapNhatBC2
             // The signed message binds version, hash and size, e.g.
             // "UPD1|CapNhatBC2|1.2.3|<sha>|2048", so a valid signature for one build cannot be
             // reused for another; a false result rejects the file.
-            if (!Keys.Verify("7SPISj+HuvsO1PwQ+H96mNWTz8ZP+XbiQgBnihGxfe0=|BPKOscYHooy+jP+AiCJkjwM48Oqo6Ddie9b/l+60BIY=",
+            if (!Keys.Verify(Keys.UpdatePub,
                              "UPD1|CapNhatBC2|" + u.phienBan + "|" + sha + "|" + fi.Length.ToString(), sig))
                 return "Chữ ký số của solveno.vn KHÔNG hợp lệ.";
 
